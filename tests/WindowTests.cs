@@ -7,6 +7,17 @@ namespace LANVEDOR.MailGuard.Setup.Tests;
 /// <summary>The local jobs, through the running program.</summary>
 public class WindowTests
 {
+    [Theory]
+    [InlineData(false, "https://setup.lanvedor.local/", "app.css app.js")]
+    [InlineData(true, "https://setup.lanvedor.local/uninstall.html", "app.css app.js uninstall.js")]
+    public void StartLoadsThePageAndItsScripts(bool uninstall, string page, string resources)
+    {
+        using var setup = new SetupProcess(uninstall);
+        Assert.Equal("navigate " + page + " 200", setup.WaitFor("navigate "));
+        foreach (var name in resources.Split(' '))
+            Assert.Equal("resource https://setup.lanvedor.local/" + name + " 200", setup.WaitFor("resource https://setup.lanvedor.local/" + name));
+    }
+
     [Fact]
     public void InitializeFindsBundledPackageAndProfile()
     {
