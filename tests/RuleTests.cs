@@ -46,4 +46,12 @@ public class RuleTests
         Assert.False(SftpConnection.MatchesFingerprint(key, fingerprint.Replace("SHA256:", "MD5:")));
         Assert.False(SftpConnection.MatchesFingerprint(key, "SHA256:not*base64"));
     }
+
+    [Fact]
+    public void DocumentRootIsThePublicFolderRelativeToTheHome()
+    {
+        Assert.Equal("mailguard/public", PleskHosting.RelativeDocumentRoot("/var/www/vhosts/example.com/", "/var/www/vhosts/example.com/mailguard"));
+        Assert.Throws<HostingOperationException>(() => PleskHosting.RelativeDocumentRoot("/var/www/vhosts/example.com", "/var/www/vhosts/example.community/mailguard"));
+        Assert.Throws<HostingOperationException>(() => PleskHosting.RelativeDocumentRoot("/var/www/vhosts/example.com", "/var/www/vhosts/example.com/../other"));
+    }
 }

@@ -33,6 +33,14 @@ internal static class TestServer
     internal static readonly string SetupExe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "bin",
         new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "Setup.exe"));
 
+    /// <summary>Clears earlier installations and seeds the Plesk stand-in anew.</summary>
+    internal static void Reset() => Run("bash", Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "environment.sh"));
+
+    /// <summary>Mode and owner of a file on the test server, as "700 webexample".</summary>
+    internal static string Mode(string path) => Run("stat", "-c", "%a %U", path).Trim();
+
+    internal static string Plesk(string sql) => Run("plesk", "db", "-N", "-B", "-e", sql).Trim();
+
     internal static string Fingerprint => Run("ssh-keygen", "-lf", Get("HOST_KEY") + ".pub").Split(' ')[1];
 
     internal static ConnectionProfile RootProfile(string keyFile, string destination = "/var/www/vhosts/example.com/mailguard")
@@ -73,8 +81,12 @@ internal sealed class SetupProcess : IDisposable
     internal string ProfilePath => Path.Combine(Home, ".local", "share", "LANVEDOR Tools", "MailGuard Server", "connection.json");
     internal bool HasExited => process.WaitForExit(10_000);
 
-    internal SetupProcess(bool uninstall = false, ConnectionProfile? profile = null)
+    readonly string? bundled;
+
+    /// <summary>With package, a server package lies beside the exe as its bundled Server folder.</summary>
+    internal SetupProcess(bool uninstall = false, ConnectionProfile? profile = null, bool package = false)
     {
+        if (package) bundled = TestServer.WritePackage(Path.Combine(Path.GetDirectoryName(TestServer.SetupExe)!, "Server"));
         if (profile is not null) new ConnectionProfileStore(ProfilePath).Save(profile);
         var start = new ProcessStartInfo("mono", "\"" + TestServer.SetupExe + "\"" + (uninstall ? " --uninstall" : ""))
         { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -89,6 +101,7 @@ internal sealed class SetupProcess : IDisposable
         if (profile is not null) Send("initialize");
     }
 
+    internal string? Package => bundled;
     internal string[] Lines { get { lock (lines) return lines.ToArray(); } }
 
     internal string WaitFor(string prefix, int seconds = 60)
@@ -140,5 +153,6 @@ internal sealed class SetupProcess : IDisposable
         if (!process.HasExited) process.Kill();
         process.WaitForExit(10_000);
         Directory.Delete(Home, true);
+        if (bundled is not null) Directory.Delete(bundled, true);
     }
 }

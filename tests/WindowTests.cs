@@ -21,22 +21,17 @@ public class WindowTests
     [Fact]
     public void InitializeFindsBundledPackageAndProfile()
     {
-        var bundled = WritePackage(Path.Combine(Path.GetDirectoryName(SetupExe)!, "Server"));
-        try
-        {
-            using var setup = new SetupProcess(profile: RootProfile(Get("ROOT_KEY")));
-            var reply = setup.Send("initialize");
-            Assert.Equal(bundled, reply.GetProperty("packageFolder").GetString());
-            Assert.Equal("root", reply.GetProperty("profile").GetProperty("Username").GetString());
-            Assert.False(reply.GetProperty("keyMissing").GetBoolean());
-            Assert.Equal("", reply.GetProperty("profileError").GetString());
+        using var setup = new SetupProcess(profile: RootProfile(Get("ROOT_KEY")), package: true);
+        var reply = setup.Send("initialize");
+        Assert.Equal(setup.Package, reply.GetProperty("packageFolder").GetString());
+        Assert.Equal("root", reply.GetProperty("profile").GetProperty("Username").GetString());
+        Assert.False(reply.GetProperty("keyMissing").GetBoolean());
+        Assert.Equal("", reply.GetProperty("profileError").GetString());
 
-            File.WriteAllText(setup.ProfilePath, "{\"Host\":");
-            reply = setup.Send("initialize");
-            Assert.Equal(JsonValueKind.Null, reply.GetProperty("profile").ValueKind);
-            Assert.StartsWith("Das gespeicherte Verbindungsprofil", reply.GetProperty("profileError").GetString());
-        }
-        finally { Directory.Delete(bundled, true); }
+        File.WriteAllText(setup.ProfilePath, "{\"Host\":");
+        reply = setup.Send("initialize");
+        Assert.Equal(JsonValueKind.Null, reply.GetProperty("profile").ValueKind);
+        Assert.StartsWith("Das gespeicherte Verbindungsprofil", reply.GetProperty("profileError").GetString());
     }
 
     [Fact]
