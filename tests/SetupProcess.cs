@@ -58,7 +58,7 @@ internal static class TestServer
     internal static string WritePackage(string folder)
     {
         foreach (var (file, text) in new[] { ("public/install.php", "<?php echo 'install';"), ("database/001_initial.sql", "CREATE TABLE t (id INT);"),
-            ("app/License.php", "<?php const PRODUCT = 'lanvedor-mailguard-server';"), ("app/Updates.php", "<?php"), ("var/.htaccess", "Require all denied") })
+            ("app/License.php", "<?php const PRODUCT = 'lanvedor-mailguard-server';"), ("app/Updates.php", "<?php"), ("bin/check-updates.php", "<?php"), ("var/.htaccess", "Require all denied") })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file))!);
             File.WriteAllText(Path.Combine(folder, file), text);

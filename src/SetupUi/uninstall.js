@@ -29,7 +29,7 @@ async function plan() {
   $('planDomain').textContent = found.domain;
   $('planDatabase').textContent = found.database;
   $('planCron').textContent = found.cron;
-  list($('planItems'), found.items || [], (li, item) => { li.textContent = typeof item === 'string' ? item : JSON.stringify(item); });
+  list($('planItems'), found.items || [], (li, item) => { li.textContent = item.item + ': ' + item.target; });
   $('subdomainPart').hidden = !found.subdomain_parent;
   $('removeSubdomain').checked = false;
   $('planPart').hidden = false;
