@@ -52,7 +52,7 @@ for _ in $(seq 50); do (exec 3<>"/dev/tcp/$SSH_HOST/$SSH_PORT") 2>/dev/null && b
 # The Plesk stand-in, seeded anew: example.com (the vhost user's, two mailboxes) and example.net.
 # Installations, schedules and collectors of earlier test runs go, so every run starts from the seed.
 install -m 755 "$here/../stubs/plesk" /usr/sbin/plesk
-find "$VHOST_HOME" -mindepth 1 -maxdepth 1 ! -name httpdocs -exec rm -rf {} +
+find "$VHOST_HOME" "$VHOST_HOME/httpdocs" -mindepth 1 -maxdepth 1 ! -path "$VHOST_HOME/httpdocs" -exec rm -rf {} +
 rm -f /etc/cron.d/lanvedor-mailguard-* /usr/local/lib/lanvedor-mailguard-inventory-*
 rm -f /var/lib/plesk-stand-in/plesk.sqlite
 plesk db -e "$(cat "$here/plesk-seed.sql")"
