@@ -7,8 +7,6 @@ namespace LANVEDOR.MailGuard.Setup.Tests;
 /// <summary>The server jobs, through the running program against the test sshd and the Plesk stand-in.</summary>
 public class ServerTests
 {
-    static readonly string Destination = Get("VHOST_HOME") + "/mailguard";
-
     public ServerTests() => Reset();
 
     static SetupProcess Root() => new(profile: RootProfile(Get("ROOT_KEY")), package: true);
@@ -82,7 +80,7 @@ public class ServerTests
         var database = JsonDocument.Parse(Read(Destination + "/var/setup-database.json")).RootElement.GetProperty("name").GetString();
         Assert.Equal(database + "\texample.com", Plesk("SELECT b.name,d.name FROM data_bases b JOIN domains d ON d.id=b.dom_id"));
 
-        var id = Run("bash", "-c", "printf %s " + Destination + " | sha256sum").Substring(0, 12);
+        var id = InstallationId;
         Assert.StartsWith("# LANVEDOR MailGuard Server update checker", Read("/etc/cron.d/lanvedor-mailguard-" + id));
         Assert.StartsWith("#!/usr/bin/python3", Read("/usr/local/lib/lanvedor-mailguard-inventory-" + id + ".py"));
         Assert.Contains("*/15 * * * * root /usr/bin/python3 -I", Read("/etc/cron.d/lanvedor-mailguard-inventory-" + id));

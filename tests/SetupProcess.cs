@@ -43,14 +43,18 @@ internal static class TestServer
 
     internal static string Fingerprint => Run("ssh-keygen", "-lf", Get("HOST_KEY") + ".pub").Split(' ')[1];
 
-    internal static ConnectionProfile RootProfile(string keyFile, string destination = "/var/www/vhosts/example.com/mailguard")
-        => new(Get("SSH_HOST"), int.Parse(Get("SSH_PORT")), "root", "key", keyFile, Fingerprint, destination, "");
+    /// <summary>Where the tests install, and the id the setup derives from it for its server files.</summary>
+    internal static readonly string Destination = Get("VHOST_HOME") + "/mailguard";
+    internal static readonly string InstallationId = Run("bash", "-c", "printf %s " + Destination + " | sha256sum")[..12];
+
+    internal static ConnectionProfile RootProfile(string keyFile)
+        => new(Get("SSH_HOST"), int.Parse(Get("SSH_PORT")), "root", "key", keyFile, Fingerprint, Destination, "");
 
     /// <summary>The login fields the page sends with every server action.</summary>
-    internal static JsonObject Login(string username = "root", string password = "", string passphrase = "") => new()
+    internal static JsonObject Login(string username = "root", string password = "") => new()
     {
         ["host"] = Get("SSH_HOST"), ["port"] = Get("SSH_PORT"), ["username"] = username,
-        ["method"] = username == "root" ? "key" : "password", ["passphrase"] = passphrase, ["password"] = password,
+        ["method"] = username == "root" ? "key" : "password", ["passphrase"] = "", ["password"] = password,
         ["fingerprint"] = Fingerprint, ["hostConfirmed"] = true,
     };
 

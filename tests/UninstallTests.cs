@@ -7,9 +7,6 @@ namespace LANVEDOR.MailGuard.Setup.Tests;
 /// <summary>The uninstall jobs, through the running uninstaller, on an installation the setup made.</summary>
 public class UninstallTests
 {
-    static readonly string Destination = Get("VHOST_HOME") + "/mailguard";
-    static readonly string Id = Run("bash", "-c", "printf %s " + Destination + " | sha256sum").Substring(0, 12);
-
     public UninstallTests()
     {
         Reset();
@@ -56,7 +53,7 @@ public class UninstallTests
         Assert.Equal("mailguard.example.com", plan.GetProperty("domain").GetString());
         Assert.Equal("example.com", plan.GetProperty("subdomain_parent").GetString());
         Assert.Equal(Database, plan.GetProperty("database").GetString());
-        Assert.Equal("/etc/cron.d/lanvedor-mailguard-" + Id, plan.GetProperty("cron").GetString());
+        Assert.Equal("/etc/cron.d/lanvedor-mailguard-" + InstallationId, plan.GetProperty("cron").GetString());
         Assert.True(File.Exists(Destination + "/bin/uninstall.php") && File.Exists(Destination + "/app/Uninstall.php"));
     }
 
@@ -70,7 +67,7 @@ public class UninstallTests
         Assert.Empty(report.GetProperty("remaining").EnumerateArray());
         Assert.False(Directory.Exists(Destination));
         Assert.Equal("", Plesk("SELECT name FROM domains WHERE name='mailguard.example.com'") + Database);
-        foreach (var file in new[] { "/etc/cron.d/lanvedor-mailguard-" + Id, "/etc/cron.d/lanvedor-mailguard-inventory-" + Id, "/usr/local/lib/lanvedor-mailguard-inventory-" + Id + ".py" })
+        foreach (var file in new[] { "/etc/cron.d/lanvedor-mailguard-" + InstallationId, "/etc/cron.d/lanvedor-mailguard-inventory-" + InstallationId, "/usr/local/lib/lanvedor-mailguard-inventory-" + InstallationId + ".py" })
             Assert.False(File.Exists(file), file);
 
         var saved = Path.Combine(uninstaller.Home, "report.json");

@@ -3,7 +3,6 @@
 // "navigate <url> <status>" and each linked script or stylesheet "resource <url> <status>", each
 // PostWebMessageAsJson prints "message <json>", and each line read from standard input is raised as
 // a message from the page of the view that navigated last. Only the members the setup calls exist.
-using System.ComponentModel;
 using System.Text.RegularExpressions;
 using Microsoft.Web.WebView2.Core;
 
@@ -19,12 +18,7 @@ namespace Microsoft.Web.WebView2.WinForms
             return Task.CompletedTask;
         }
 
-        [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-        public Uri? Source
-        {
-            get => CoreWebView2?.Current is { } page && Uri.TryCreate(page, UriKind.Absolute, out var uri) ? uri : null;
-            set { if (value is not null) CoreWebView2.Navigate(value.AbsoluteUri); }
-        }
+        public Uri Source { set => CoreWebView2.Navigate(value.AbsoluteUri); }
 
         public void NavigateToString(string html) => CoreWebView2.Navigate("about:blank");
     }
