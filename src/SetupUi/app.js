@@ -108,12 +108,11 @@ async function initialize(fill) {
   fill(reply);
 }
 
-if ($('setup')) initialize(reply => {
-  if (reply.profile) { $('destination').value = reply.profile.Destination; $('url').value = reply.profile.ApplicationUrl; }
-  $('packageFolder').textContent = reply.packageFolder;
-});
-
 if ($('setup')) {
+  initialize(reply => {
+    if (reply.profile) { $('destination').value = reply.profile.Destination; $('url').value = reply.profile.ApplicationUrl; }
+    $('packageFolder').textContent = reply.packageFolder;
+  });
   let sites = [];
   const destination = () => ({ destination: $('destination').value.trim(), url: $('url').value.trim() });
 

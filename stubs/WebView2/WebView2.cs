@@ -104,7 +104,6 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2
     {
         static readonly object Output = new();
-        static Control? lastView;
         static CoreWebView2? lastPage;
         static Thread? reader;
         readonly Control view;
@@ -153,7 +152,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) { Print("navigate " + uri + " cancelled"); return; }
             Current = uri;
-            lock (Output) { lastView = view; lastPage = this; }
+            lock (Output) lastPage = this;
             var response = Request(uri);
             Print("navigate " + uri + " " + (response is null ? "-" : response.StatusCode.ToString()));
             if (response?.Content is { } content)
@@ -184,10 +183,10 @@ namespace Microsoft.Web.WebView2.Core
                     while ((line = Console.In.ReadLine()) is not null)
                     {
                         if (line.Trim().Length == 0) continue;
-                        Control? target; CoreWebView2? page;
-                        lock (Output) { target = lastView; page = lastPage; }
+                        CoreWebView2? page;
+                        lock (Output) page = lastPage;
                         var json = line;
-                        target?.BeginInvoke(new Action(() => page!.WebMessageReceived?.Invoke(page, new CoreWebView2WebMessageReceivedEventArgs(page.Current ?? "", json))));
+                        page?.view.BeginInvoke(new Action(() => page.WebMessageReceived?.Invoke(page, new CoreWebView2WebMessageReceivedEventArgs(page.Current ?? "", json))));
                     }
                 }) { IsBackground = true };
                 reader.Start();
