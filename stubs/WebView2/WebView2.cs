@@ -2,7 +2,8 @@
 // It renders nothing; it plays the page over standard input and output: each navigation prints
 // "navigate <url> <status>" and each linked script or stylesheet "resource <url> <status>", each
 // PostWebMessageAsJson prints "message <json>", and each line read from standard input is raised as
-// a message from the page of the view that navigated last. Only the members the setup calls exist.
+// a message from the page of the view that navigated last and is still open. Only the members the
+// setup calls exist.
 using System.Text.RegularExpressions;
 using Microsoft.Web.WebView2.Core;
 
@@ -104,7 +105,7 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2
     {
         static readonly object Output = new();
-        static CoreWebView2? lastPage;
+        static readonly List<CoreWebView2> pages = new();
         static Thread? reader;
         readonly Control view;
         readonly List<string> filters = new();
@@ -152,7 +153,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) { Print("navigate " + uri + " cancelled"); return; }
             Current = uri;
-            lock (Output) lastPage = this;
+            pages.Remove(this); pages.Add(this);
             var response = Request(uri);
             Print("navigate " + uri + " " + (response is null ? "-" : response.StatusCode.ToString()));
             if (response?.Content is { } content)
@@ -177,16 +178,20 @@ namespace Microsoft.Web.WebView2.Core
             lock (Output)
             {
                 if (reader is not null) return;
+                // Lines are handed to the UI thread, which picks the page there, so a view that closes meanwhile is never used.
+                var ui = SynchronizationContext.Current!;
                 reader = new Thread(() =>
                 {
                     string? line;
                     while ((line = Console.In.ReadLine()) is not null)
                     {
                         if (line.Trim().Length == 0) continue;
-                        CoreWebView2? page;
-                        lock (Output) page = lastPage;
                         var json = line;
-                        page?.view.BeginInvoke(new Action(() => page.WebMessageReceived?.Invoke(page, new CoreWebView2WebMessageReceivedEventArgs(page.Current ?? "", json))));
+                        ui.Post(_ =>
+                        {
+                            var page = pages.LastOrDefault(p => p.view.IsHandleCreated);
+                            page?.WebMessageReceived?.Invoke(page, new CoreWebView2WebMessageReceivedEventArgs(page.Current ?? "", json));
+                        }, null);
                     }
                 }) { IsBackground = true };
                 reader.Start();
