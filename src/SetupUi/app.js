@@ -33,13 +33,13 @@ function translate() {
 }
 
 // Sends one message and resolves with the reply; while it runs every button waits. A failed reply
-// shows its error in `out` and resolves null.
+// shows its error in `out` and resolves null; `done` shows a success text there without the error style.
 function post(action, fields, out) {
   if (busy) return Promise.resolve(null);
   const id = String(++nextId);
   busy = true;
   for (const button of document.querySelectorAll('button')) button.disabled = true;
-  if (out) out.textContent = '';
+  if (out) { out.textContent = ''; out.classList.add('error'); }
   return new Promise(resolve => {
     pending[id] = reply => {
       busy = false;
@@ -49,6 +49,8 @@ function post(action, fields, out) {
     window.chrome.webview.postMessage(Object.assign({}, fields, { id, action, language }));
   });
 }
+
+function done(out, text) { out.classList.remove('error'); out.textContent = text; }
 
 window.chrome.webview.addEventListener('message', event => {
   const reply = event.data;
@@ -86,7 +88,7 @@ $('chooseKey').addEventListener('click', async () => {
 });
 $('validateKey').addEventListener('click', async () => {
   const reply = await post('validateKey', { passphrase: $('passphrase').value }, $('keyOut'));
-  if (reply) $('keyOut').textContent = t('Der Schlüssel lässt sich öffnen.', 'The key opens.');
+  if (reply) done($('keyOut'), t('Der Schlüssel lässt sich öffnen.', 'The key opens.'));
 });
 $('language').addEventListener('change', () => { language = $('language').value; translate(); });
 
@@ -111,6 +113,7 @@ async function initialize(fill) {
 if ($('setup')) {
   initialize(reply => {
     if (reply.profile) { $('destination').value = reply.profile.Destination; $('url').value = reply.profile.ApplicationUrl; }
+    $('afterUpload').hidden = !reply.profile?.Destination;
     $('packageFolder').textContent = reply.packageFolder;
   });
   let sites = [];
@@ -152,9 +155,16 @@ if ($('setup')) {
   for (const radio of document.querySelectorAll('input[name=hostingMode]'))
     radio.addEventListener('change', () => { $('hostingPart').hidden = hostingMode() === 'none'; });
 
+  // The stage codes of DeploymentTransfer and SetupWindow, shown as words that switch with the language.
+  const stages = {
+    verify: ['Prüfen', 'Verifying'], upload: ['Hochladen', 'Uploading'], permissions: ['Berechtigungen setzen', 'Setting permissions'],
+    complete: ['Abschließen', 'Completing'], hosting: ['Plesk einrichten', 'Configuring Plesk'], schedule: ['Zeitplan einrichten', 'Scheduling'],
+  };
   progressHandlers.push(progress => {
     $('progress').value = progress.percent;
-    $('stage').textContent = progress.stage;
+    const [de, en] = stages[progress.stage];
+    Object.assign($('stage').dataset, { de, en });
+    $('stage').textContent = t(de, en);
   });
 
   async function upload(resume) {
@@ -162,12 +172,13 @@ if ($('setup')) {
       hostingMode: hostingMode(), hostingParent: $('hostingParent').value, hostingName: $('hostingName').value.trim(),
       hostingConfirmed: $('hostingConfirmed').checked, resume,
     }), $('uploadOut'));
+    $('afterUpload').hidden = false;
     if (!reply) return;
+    $('progress').value = 100;
     $('automaticChecks').textContent = reply.automaticChecks
       ? t('Update-Prüfung und Bericht laufen automatisch.', 'Update checks and reports run automatically.')
       : t('Update-Prüfung und Bericht sind nicht automatisch eingerichtet.', 'Update checks and reports are not scheduled.');
     $('inventoryStatus').textContent = reply.inventoryStatus;
-    $('afterUpload').hidden = false;
   }
   $('upload').addEventListener('click', () => upload(false));
   $('resume').addEventListener('click', () => upload(true));
@@ -176,9 +187,9 @@ if ($('setup')) {
   $('openBrowser').addEventListener('click', () => post('openBrowser', {}, $('afterOut')));
   $('syncInventory').addEventListener('click', async () => {
     const reply = await post('syncInventory', Object.assign(login(), destination()), $('afterOut'));
-    if (reply) $('afterOut').textContent = reply.automaticInventory
+    if (reply) done($('afterOut'), reply.automaticInventory
       ? t('Der Mailbestand ist übernommen und wird alle 15 Minuten aktualisiert.', 'The mail inventory was imported and refreshes every 15 minutes.')
-      : t('Der Mailbestand ist übernommen.', 'The mail inventory was imported.');
+      : t('Der Mailbestand ist übernommen.', 'The mail inventory was imported.'));
   });
   for (const action of ['buyLicense', 'feedback'])
     $(action).addEventListener('click', event => { event.preventDefault(); post(action, {}, $('linksOut')); });

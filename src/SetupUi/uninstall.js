@@ -6,9 +6,9 @@ initialize(reply => { if (reply.profile) $('destination').value = reply.profile.
 
 async function plan() {
   const target = $('destination').value.trim();
+  $('planPart').hidden = $('reportPart').hidden = true;
   const reply = await post('uninstallPlan', Object.assign(login(), { destination: target }), $('planOut'));
   if (!reply) return;
-  $('planPart').hidden = $('reportPart').hidden = true;
   if (reply.installations) {
     $('planOut').textContent = reply.installations.length
       ? t('Mehrere Installationen gefunden. Bitte eine auswählen.', 'Several installations found. Choose one.')
@@ -32,6 +32,8 @@ async function plan() {
   list($('planItems'), found.items || [], (li, item) => { li.textContent = item.item + ': ' + item.target; });
   $('subdomainPart').hidden = !found.subdomain_parent;
   $('removeSubdomain').checked = false;
+  $('databasePart').hidden = !found.database;
+  $('removeDatabase').checked = false;
   $('planPart').hidden = false;
 }
 $('plan').addEventListener('click', plan);
