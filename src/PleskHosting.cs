@@ -449,6 +449,7 @@ static class PleskHosting {
     /// SFTP, was noch vorhanden ist.</summary>
     public static JsonObject UninstallExecute(SftpConnection connection, string fingerprint,
                                               string destination, string planId, bool removeSubdomain, bool removeDatabase) {
+        destination = destination.TrimEnd('/');
         var plan = UninstallPlan(connection, fingerprint, destination);
         // The plan is recomputed, and its id must equal the one the caller confirmed, so execution
         // never runs against a changed plan.

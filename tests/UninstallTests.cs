@@ -84,10 +84,12 @@ public class UninstallTests
     {
         using var uninstaller = Uninstaller();
         var database = Database;
-        uninstaller.Send("uninstallPlan", Target(Destination));
-        var report = uninstaller.Send("uninstallExecute", Target(Destination, new JsonObject { ["confirmation"] = "MAILGUARD", ["removeDatabase"] = false })).GetProperty("report");
+        // A folder given with a trailing slash is the same installation.
+        uninstaller.Send("uninstallPlan", Target(Destination + "/"));
+        var report = uninstaller.Send("uninstallExecute", Target(Destination + "/", new JsonObject { ["confirmation"] = "MAILGUARD", ["removeDatabase"] = false })).GetProperty("report");
         Assert.False(Directory.Exists(Destination), report.ToString());
         Assert.Equal(database, Database);
+        Assert.False(File.Exists("/usr/local/lib/lanvedor-mailguard-inventory-" + InstallationId + ".py"), report.ToString());
     }
 
     [Fact]
