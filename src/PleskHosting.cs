@@ -329,9 +329,9 @@ static class PleskHosting {
         }
         using var shell = Shell(connection, fingerprint);
         Run(shell, "test -x /usr/bin/python3");
-        // Twelve hex characters (48 bits) of SHA-256 over the path string. UninstallExecute and
-        // ScheduleUpdateCheck derive their file names the same way, so all three must hash the
-        // identical string.
+        // Twelve hex characters (48 bits) of SHA-256 over the path string. UninstallExecute,
+        // ScheduleUpdateCheck and SetupReportKey derive their names the same way, so all four must
+        // hash the identical string.
         string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(destination)))
             .ToLowerInvariant()[..12];
         string collector = "/usr/local/lib/lanvedor-mailguard-inventory-" + id + ".py";
@@ -575,6 +575,10 @@ static class PleskHosting {
             // disabled, is accepted.
             if (!Regex.IsMatch(keyLine, @"\Afrom=""127\.0\.0\.1,::1"",no-port-forwarding,no-agent-forwarding,no-X11-forwarding,no-pty ssh-ed25519 [A-Za-z0-9+/=]{40,120} lanvedor-mailguard-bericht\z"))
                 return false;
+            // The key may only run the installation's root-owned inventory collector, as its cron job does.
+            string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(destination))).ToLowerInvariant()[..12];
+            keyLine = "command=\"" + ("/usr/bin/python3 -I " + Quote("/usr/local/lib/lanvedor-mailguard-inventory-" + id + ".py") + " "
+                + Quote(destination) + " " + owner + " " + connection.Client.GetAttributes(destination + "/var").GroupId).Replace("\"", "\\\"") + "\"," + keyLine;
             // Die Zeile wird nur ergänzt, wenn sie noch nicht vorhanden ist.
             Run(shell, "umask 077; mkdir -p /root/.ssh && chmod 700 /root/.ssh && touch /root/.ssh/authorized_keys" +
                 " && chmod 600 /root/.ssh/authorized_keys && (grep -qxF " + Quote(keyLine) + " /root/.ssh/authorized_keys" +

@@ -163,6 +163,25 @@ public class ServerTests
         Assert.Equal("700 " + Get("VHOST_USER"), Mode(Destination + "/var"));
     }
 
+    [Fact]
+    public void ReportKeyMayOnlyRunTheCollector()
+    {
+        using (var setup = Root()) Ok(setup.Send("upload", Upload(Login())));
+        var key = Run("awk", "{printf $2}", Get("ROOT_KEY") + ".pub");
+        File.WriteAllText(Destination + "/bin/setup-report-key.php", "<?php echo 'LANVEDOR-BERICHTSSCHLUESSEL from=\"127.0.0.1,::1\",no-port-forwarding,no-agent-forwarding,no-X11-forwarding,no-pty ssh-ed25519 " + key + " lanvedor-mailguard-bericht', PHP_EOL;");
+        File.WriteAllText(Destination + "/var/config.php", "<?php return [];");
+        var keys = "/root/.ssh/authorized_keys";
+        var saved = File.Exists(keys) ? File.ReadAllText(keys) : null;
+        try
+        {
+            using var connection = Connect();
+            Assert.True(PleskHosting.SetupReportKey(connection, Fingerprint, Destination));
+            Assert.StartsWith($"command=\"/usr/bin/python3 -I '/usr/local/lib/lanvedor-mailguard-inventory-{InstallationId}.py' '{Destination}' ",
+                File.ReadAllLines(keys).Single(l => l.EndsWith(key + " lanvedor-mailguard-bericht")));
+        }
+        finally { if (saved is null) File.Delete(keys); else File.WriteAllText(keys, saved); }
+    }
+
     static SftpConnection Connect() => SftpConnection.Open(new ServerLogin(Get("SSH_HOST"), int.Parse(Get("SSH_PORT")), "root", LoginMethod.PrivateKey, Get("ROOT_KEY"), "", "", Fingerprint));
 
     [Fact]
