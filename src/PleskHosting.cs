@@ -329,9 +329,10 @@ static class PleskHosting {
         }
         using var shell = Shell(connection, fingerprint);
         Run(shell, "test -x /usr/bin/python3");
-        // Twelve hex characters (48 bits) of SHA-256 over the path string. UninstallExecute,
-        // ScheduleUpdateCheck and SetupReportKey derive their names the same way, so all four must
-        // hash the identical string.
+        // Twelve hex characters (48 bits) of SHA-256 over the path string. UninstallExecute and
+        // ScheduleUpdateCheck derive their file names the same way, so all three must hash the
+        // identical string.
+        // SetupReportKey names the collector in its forced command the same way.
         string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(destination)))
             .ToLowerInvariant()[..12];
         string collector = "/usr/local/lib/lanvedor-mailguard-inventory-" + id + ".py";
