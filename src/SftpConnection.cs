@@ -120,14 +120,14 @@ internal sealed class SftpConnection : IDisposable
                 : new PasswordAuthenticationMethod(login.Username, login.Password);
             client = new SftpClient(new ConnectionInfo(login.Host, login.Port,
                 login.Username, authentication)
-            { Timeout = System.TimeSpan.FromSeconds(15) })
-            { OperationTimeout = System.TimeSpan.FromSeconds(30) };
+            { Timeout = TimeSpan.FromSeconds(15) })
+            { OperationTimeout = TimeSpan.FromSeconds(30) };
             // Any key not matching the pinned fingerprint is refused; wrongHost turns the
             // resulting connect failure into HostFingerprintException.
-            client.HostKeyReceived += (_, event_) =>
+            client.HostKeyReceived += (_, e) =>
             {
-                event_.CanTrust = MatchesFingerprint(event_.HostKey, login.Fingerprint);
-                wrongHost = !event_.CanTrust;
+                e.CanTrust = MatchesFingerprint(e.HostKey, login.Fingerprint);
+                wrongHost = !e.CanTrust;
             };
             client.Connect();
             return new SftpConnection(client, privateKey);
@@ -152,11 +152,11 @@ internal sealed class SftpConnection : IDisposable
         using var client = new SftpClient(
             new ConnectionInfo(host, port, "host-key-check",
                 new NoneAuthenticationMethod("host-key-check"))
-            { Timeout = System.TimeSpan.FromSeconds(15) });
-        client.HostKeyReceived += (_, event_) =>
+            { Timeout = TimeSpan.FromSeconds(15) });
+        client.HostKeyReceived += (_, e) =>
         {
-            fingerprint = Fingerprint(event_.HostKey);
-            event_.CanTrust = false;
+            fingerprint = Fingerprint(e.HostKey);
+            e.CanTrust = false;
         };
         try
         {
