@@ -71,10 +71,10 @@ static class PleskHosting {
             var sites = ReadSites(shell);
             // `|| true` keeps a missing or failing help command from throwing; 2>&1 captures help
             // text printed to stderr.
-            var subdomainCommand = Run(shell, "plesk bin subdomain --help 2>&1 || true");
-            bool canCreate = subdomainCommand.Contains("--create")
-                  && subdomainCommand.Contains("-domain")
-                  && subdomainCommand.Contains("-www-root");
+            var subdomainHelp = Run(shell, "plesk bin subdomain --help 2>&1 || true");
+            bool canCreate = subdomainHelp.Contains("--create")
+                  && subdomainHelp.Contains("-domain")
+                  && subdomainHelp.Contains("-www-root");
             return new HostingInventory(true, sites, canCreate);
         } catch {
             return new HostingInventory(false, Array.Empty<HostingSite>(), false);
@@ -180,9 +180,9 @@ static class PleskHosting {
         string temp = final + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try {
             sftp.WriteAllText(temp, inventory);
-            // SSH.NET reads the mode's decimal digits as octal, so 600 means owner read/write
-            // only.
-            sftp.ChangePermissions(temp, 600);
+            // SSH.NET reads the mode's decimal digits as octal, so PrivateFileMode (600) means
+            // owner read/write only.
+            sftp.ChangePermissions(temp, DeploymentTransfer.PrivateFileMode);
             var owner = sftp.GetAttributes(destination + "/var");
             var info = sftp.GetAttributes(temp);
             // The ownership change needs sufficient rights on the server; it is skipped when the
@@ -285,8 +285,8 @@ static class PleskHosting {
         // rather than 0644.
         foreach (string path in files) Set(path, 644);
         foreach (string path in directories)
-            Set(path, path == destination + "/var" ? (short)700 : (short)755);
-        foreach (string path in runtime) Set(path, 600);
+            Set(path, path == destination + "/var" ? DeploymentTransfer.PrivateDirectoryMode : (short)755);
+        foreach (string path in runtime) Set(path, DeploymentTransfer.PrivateFileMode);
     }
 
     /// <summary>
@@ -410,14 +410,14 @@ static class PleskHosting {
             // Checked after creation as well, so a pre-existing link is caught.
             if (connection.Client.GetAttributes(destination + "/installer").IsSymbolicLink)
                 throw new HostingOperationException();
-            foreach (var item in new[] { ("Uninstall.Library", "app/Uninstall.php"),
+            foreach (var (resource, relative) in new[] { ("Uninstall.Library", "app/Uninstall.php"),
                 ("Uninstall.Catalogue", "installer/managed-files.json"), ("Uninstall.Entry", "bin/uninstall.php") }) {
-                using var source = Assembly.GetExecutingAssembly().GetManifestResourceStream(item.Item1)
+                using var source = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource)
                     ?? throw new HostingOperationException();
                 using var memory = new MemoryStream();
                 source.CopyTo(memory);
                 byte[] data = memory.ToArray();
-                string target = destination + "/" + item.Item2;
+                string target = destination + "/" + relative;
                 if (connection.Client.Exists(target)) {
                     if (connection.Client.GetAttributes(target).IsSymbolicLink
                         || !connection.Client.ReadAllBytes(target).SequenceEqual(data))
@@ -544,7 +544,7 @@ static class PleskHosting {
                                         .OrderByDescending(s => s.Name.Length).FirstOrDefault()?.Name ?? "";
         string json = JsonSerializer.Serialize(new { domain, parent, created_by_mailguard = created });
         connection.Client.WriteAllText(record, json);
-        connection.Client.ChangePermissions(record, 600);
+        connection.Client.ChangePermissions(record, DeploymentTransfer.PrivateFileMode);
         var owner = connection.Client.GetAttributes(destination + "/var");
         var attrs = connection.Client.GetAttributes(record);
         if (attrs.UserId != owner.UserId) {
@@ -565,7 +565,7 @@ static class PleskHosting {
             if (owner <= 0) return false;
             // Maps the owner UID to a login name, taking the first passwd field.
             string user = Run(shell, "getent passwd " + owner).Split(':')[0];
-            if (!System.Text.RegularExpressions.Regex.IsMatch(user, @"\A[a-zA-Z0-9_.-]{1,64}\z")) return false;
+            if (!Regex.IsMatch(user, @"\A[a-zA-Z0-9_.-]{1,64}\z")) return false;
             string php = FindPhp(shell);
             string? line = Run(shell, "runuser -u " + Quote(user) + " -- " + Quote(php) + " "
                 + Quote(destination + "/bin/setup-report-key.php")).Split('\n').Select(l => l.Trim())
@@ -599,12 +599,12 @@ static class PleskHosting {
             int owner = connection.Client.GetAttributes(destination + "/var").UserId;
             if (owner <= 0) return false;
             string user = Run(shell, "getent passwd " + owner).Split(':')[0];
-            if (!System.Text.RegularExpressions.Regex.IsMatch(user, @"\A[a-zA-Z0-9_.-]{1,64}\z")) return false;
+            if (!Regex.IsMatch(user, @"\A[a-zA-Z0-9_.-]{1,64}\z")) return false;
             // Unlike FindPhp, this search also requires the curl and sodium extensions.
             string php = Run(shell, "for p in /opt/plesk/php/*/bin/php /usr/bin/php; do [ -x \"$p\" ] || continue; "
                 + "ok=$(\"$p\" -r 'echo PHP_VERSION_ID>=80200 && extension_loaded(\"pdo_mysql\") && extension_loaded(\"curl\") && extension_loaded(\"sodium\") ? \"yes\" : \"\";'); "
                 + "if [ \"$ok\" = yes ]; then printf '%s' \"$p\"; break; fi; done").Trim();
-            if (!System.Text.RegularExpressions.Regex.IsMatch(php, @"\A/(?:opt/plesk/php/[0-9.]+/bin/php|usr/bin/php)\z"))
+            if (!Regex.IsMatch(php, @"\A/(?:opt/plesk/php/[0-9.]+/bin/php|usr/bin/php)\z"))
                 return false;
             string id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(destination))).ToLowerInvariant()[..12];
             string target = "/etc/cron.d/lanvedor-mailguard-" + id;
@@ -678,16 +678,16 @@ static class PleskHosting {
             string suffix = Convert.ToHexString(RandomNumberGenerator.GetBytes(3)).ToLowerInvariant();
             string dbName = "mailguard_" + suffix;
             string password = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
-            string database = webspace;
+            string domain = webspace;
             // On failure the leftmost label is dropped and the attempt repeated. Example:
             // a.b.example.com, then b.example.com, then example.com. It rethrows once fewer than
             // two dots remain.
             while (true) {
-                try { Run(shell, "plesk bin database --create " + Quote(dbName) + " -domain " + Quote(database) + " -type mysql"); break; }
+                try { Run(shell, "plesk bin database --create " + Quote(dbName) + " -domain " + Quote(domain) + " -type mysql"); break; }
                 catch (HostingOperationException) {
-                    int dot = database.IndexOf('.');
-                    if (dot < 0 || database.IndexOf('.', dot + 1) < 0) throw;
-                    database = database[(dot + 1)..];
+                    int dot = domain.IndexOf('.');
+                    if (dot < 0 || domain.IndexOf('.', dot + 1) < 0) throw;
+                    domain = domain[(dot + 1)..];
                 }
             }
             Run(shell, "plesk bin database --update " + Quote(dbName) + " -add_user " + Quote(dbName) + " -passwd " + Quote(password));
