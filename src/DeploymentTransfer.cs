@@ -196,7 +196,7 @@ internal static class DeploymentTransfer
 
 			// Removes nothing. Any link, unknown directory or unknown file means the target is not
 			// an earlier run of this setup.
-			void Prune(string remote, string relative)
+			void RejectUnknown(string remote, string relative)
 			{
 				foreach (var item in client.ListDirectory(remote)
 					.Where(f => f.Name != "." && f.Name != ".."))
@@ -212,7 +212,7 @@ internal static class DeploymentTransfer
 						{
 							throw new DeploymentMismatchException();
 						}
-						Prune(item.FullName, itemRelative);
+						RejectUnknown(item.FullName, itemRelative);
 					}
 					else if (!expectedFiles.Contains(itemRelative)
 						&& !temporaryNames.Contains(itemRelative))
@@ -221,7 +221,7 @@ internal static class DeploymentTransfer
 					}
 				}
 			}
-			Prune(destination, "");
+			RejectUnknown(destination, "");
 			for (var i = 0; i < files.Count; i++)
 			{
 				var file = files[i];
@@ -253,17 +253,17 @@ internal static class DeploymentTransfer
 								.Contains(Path.GetExtension(file.Relative))
 								|| Path.GetFileName(file.Relative) == ".htaccess")
 							{
-									try
+								try
+								{
+									// Caps the whole-file read at 10 MB.
+									if (client.GetAttributes(remoteFile).Size > 10_000_000)
 									{
-										// Caps the whole-file read at 10 MB.
-										if (client.GetAttributes(remoteFile).Size > 10_000_000)
-										{
-											throw new DeploymentMismatchException();
-										}
-										// Strict decoding throws on invalid UTF-8, which is
-										// reported as a mismatch below.
-										var utf8 = new UTF8Encoding(false, true);
-										var remoteText = utf8.GetString(client.ReadAllBytes(remoteFile))
+										throw new DeploymentMismatchException();
+									}
+									// Strict decoding throws on invalid UTF-8, which is
+									// reported as a mismatch below.
+									var utf8 = new UTF8Encoding(false, true);
+									var remoteText = utf8.GetString(client.ReadAllBytes(remoteFile))
 										.Replace("\r\n", "\n");
 									var remoteLineHex = Convert.ToHexString(SHA256.HashData(utf8.GetBytes(remoteText)));
 									var localText = File.ReadAllText(file.Local, utf8).Replace("\r\n", "\n");
@@ -365,7 +365,7 @@ internal static class DeploymentTransfer
 			{
 				var remote = destination + "/" + file.Relative;
 				// Same name as TemporaryName, so a leftover from an interrupted run still passes
-				// Prune.
+				// RejectUnknown.
 				var temporary = remote + ".mgsetup-" + token![..16] + ".tmp";
 				using (var stream = File.OpenRead(file.Local))
 				{
@@ -414,7 +414,7 @@ internal static class DeploymentTransfer
 			// must be exactly 700, the token exactly 600, and both owned by the inherited owner.
 			var varAttributes = client.GetAttributes(destination + "/var");
 			var tokenAttributes = client.GetAttributes(destination + "/var/setup-token");
-			if (varAttributes.OwnerCanRead && varAttributes.OwnerCanWrite
+			if (!(varAttributes.OwnerCanRead && varAttributes.OwnerCanWrite
 				&& varAttributes.OwnerCanExecute && !varAttributes.GroupCanRead
 				&& !varAttributes.GroupCanWrite && !varAttributes.GroupCanExecute
 				&& !varAttributes.OthersCanRead && !varAttributes.OthersCanWrite
@@ -425,11 +425,7 @@ internal static class DeploymentTransfer
 				&& !tokenAttributes.OthersCanRead && !tokenAttributes.OthersCanWrite
 				&& !tokenAttributes.OthersCanExecute
 				&& (owner is null
-					|| varAttributes.UserId == owner.Value.UserId && tokenAttributes.UserId == owner.Value.UserId))
-			{
-				;
-			}
-			else
+					|| varAttributes.UserId == owner.Value.UserId && tokenAttributes.UserId == owner.Value.UserId)))
 			{
 				throw new IOException("Private permissions verification failed");
 			}
