@@ -266,14 +266,14 @@ internal sealed class SetupWindow : Form
                     var login = Login(data);
                     // Both values are read on one session, which is disposed before the result
                     // returns to the UI thread.
-                    var diagnostic = await Task.Run(() => { using var _ = SftpConnection.Open(login); return (_.Client.WorkingDirectory, PleskHosting.Discover(_, login.Fingerprint)); });
-                    Send(new { id, ok = true, home = diagnostic.WorkingDirectory, hosting = diagnostic.Item2 });
+                    var diagnostic = await Task.Run(() => { using var connection = SftpConnection.Open(login); return (connection.Client.WorkingDirectory, Hosting: PleskHosting.Discover(connection, login.Fingerprint)); });
+                    Send(new { id, ok = true, home = diagnostic.WorkingDirectory, hosting = diagnostic.Hosting });
                 }
                 else if (action == "directories")
                 {
                     var directoryLogin = Login(data);
                     var path = String(data, "path");
-                    var listing = await Task.Run(() => { using var _ = SftpConnection.Open(directoryLogin); return ServerDirectoryBrowser.Read(_.Client, path); });
+                    var listing = await Task.Run(() => { using var connection = SftpConnection.Open(directoryLogin); return ServerDirectoryBrowser.Read(connection.Client, path); });
                     Send(new { id, ok = true, listing.path, listing.requestedPath, listing.missingTarget, listing.directories });
                 }
                 else if (action == "uninstallPlan")
@@ -282,22 +282,22 @@ internal sealed class SetupWindow : Form
                     var uninstallLogin = Login(data); var target = String(data, "destination");
                     var result = await Task.Run(() =>
                     {
-                        using var _ = SftpConnection.Open(uninstallLogin);
+                        using var connection = SftpConnection.Open(uninstallLogin);
                         // A blank destination triggers a search. Exactly one result is used
                         // automatically. None or several are returned to the page to choose from,
                         // and no plan is made.
                         if (string.IsNullOrWhiteSpace(target))
                         {
-                            var installations = PleskHosting.FindInstallations(_, uninstallLogin.Fingerprint);
-                            if (installations.Length != 1) return (null as JsonObject, installations);
+                            var installations = PleskHosting.FindInstallations(connection, uninstallLogin.Fingerprint);
+                            if (installations.Length != 1) return (Plan: null as JsonObject, Installations: installations);
                             target = installations[0];
                         }
-                        return (PleskHosting.UninstallPlan(_, uninstallLogin.Fingerprint, target), Array.Empty<string>());
+                        return (Plan: PleskHosting.UninstallPlan(connection, uninstallLogin.Fingerprint, target), Installations: Array.Empty<string>());
                     });
-                    if (result.Item1 is null) Send(new { id, ok = true, installations = result.Item2 });
+                    if (result.Plan is null) Send(new { id, ok = true, installations = result.Installations });
                     else
                     {
-                        var plan = result.Item1;
+                        var plan = result.Plan;
                         SaveProfile(uninstallLogin, target);
                         // The execute step must later present this exact target and the stored
                         // plan id.
@@ -313,7 +313,7 @@ internal sealed class SetupWindow : Form
                     if (!uninstallMode || uninstallPlanId == "" || String(data, "confirmation") != "MAILGUARD" || String(data, "destination") != uninstallTarget) throw new ArgumentException();
                     var removeSubdomain = data.TryGetProperty("removeSubdomain", out var subdomainChoice) && subdomainChoice.ValueKind == JsonValueKind.True;
                     var removeLogin = Login(data);
-                    var report = await Task.Run(() => { using var _ = SftpConnection.Open(removeLogin); return PleskHosting.UninstallExecute(_, removeLogin.Fingerprint, uninstallTarget, uninstallPlanId, removeSubdomain, data.TryGetProperty("removeDatabase", out var dbChoice) && dbChoice.ValueKind == JsonValueKind.True); });
+                    var report = await Task.Run(() => { using var connection = SftpConnection.Open(removeLogin); return PleskHosting.UninstallExecute(connection, removeLogin.Fingerprint, uninstallTarget, uninstallPlanId, removeSubdomain, data.TryGetProperty("removeDatabase", out var dbChoice) && dbChoice.ValueKind == JsonValueKind.True); });
                     // Cleared only after success, so each plan executes at most once. If execution
                     // throws, the plan id stays set.
                     uninstallPlanId = "";
@@ -343,12 +343,12 @@ internal sealed class SetupWindow : Form
                     // Update-access repair and the 15-minute collector are attempted only for
                     // root. A scheduling failure yields false, but a failed inventory transfer
                     // propagates as an error.
-                    var repaired = await Task.Run(() => { using var _ = SftpConnection.Open(inventoryLogin); if (inventoryLogin.Username == "root") PleskHosting.RepairUpdateAccess(_, inventoryDestination); PleskHosting.TransferInventory(_, inventoryLogin.Fingerprint, inventoryDestination); if (inventoryLogin.Username != "root") return false; try { return PleskHosting.ScheduleInventory(_, inventoryLogin.Fingerprint, inventoryDestination); } catch { return false; } });
+                    var automaticInventory = await Task.Run(() => { using var connection = SftpConnection.Open(inventoryLogin); if (inventoryLogin.Username == "root") PleskHosting.RepairUpdateAccess(connection, inventoryDestination); PleskHosting.TransferInventory(connection, inventoryLogin.Fingerprint, inventoryDestination); if (inventoryLogin.Username != "root") return false; try { return PleskHosting.ScheduleInventory(connection, inventoryLogin.Fingerprint, inventoryDestination); } catch { return false; } });
                     // Saved after the server work. A failure here becomes
                     // ProfilePersistenceException, whose message says the server step already
                     // completed.
                     SaveProfile(inventoryLogin, inventoryDestination, String(data, "url"));
-                    Send(new { id, ok = true, automaticInventory = repaired });
+                    Send(new { id, ok = true, automaticInventory });
                 }
                 else if (action == "upload")
                 {
@@ -535,7 +535,7 @@ internal sealed class SetupWindow : Form
                     {
                         // Waits at most 60 seconds. Errors and timeouts are ignored so the browser
                         // still opens.
-                        try { Task.Run(() => { using var _ = SftpConnection.Open(keyLogin); PleskHosting.SetupReportKey(_, keyLogin.Fingerprint, keyTarget); }).Wait(TimeSpan.FromSeconds(60)); }
+                        try { Task.Run(() => { using var connection = SftpConnection.Open(keyLogin); PleskHosting.SetupReportKey(connection, keyLogin.Fingerprint, keyTarget); }).Wait(TimeSpan.FromSeconds(60)); }
                         catch { }
                     }
                     Process.Start(new ProcessStartInfo(target.AbsoluteUri) { UseShellExecute = true });
